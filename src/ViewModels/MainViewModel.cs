@@ -18,10 +18,10 @@ namespace YouTubeDownloader.ViewModels
 {
     public class MainViewModel : ViewModelBase
     {
-        private readonly YouTubeService _youtubeService;
-        private readonly TikTokService _tiktokService;
-        private readonly InstagramService _instagramService;
-        private readonly TwitterService _twitterService;
+        private readonly YtDlpService _youtubeService;
+        private readonly YtDlpService _tiktokService;
+        private readonly YtDlpService _instagramService;
+        private readonly YtDlpService _twitterService;
         private readonly DownloadService _downloadService;
         private readonly ThemeService _themeService;
         private readonly DownloadHistoryService _downloadHistoryService;
@@ -56,10 +56,10 @@ namespace YouTubeDownloader.ViewModels
 
         public MainViewModel()
         {
-            _youtubeService = new YouTubeService();
-            _tiktokService = new TikTokService();
-            _instagramService = new InstagramService();
-            _twitterService = new TwitterService();
+            _youtubeService = new YtDlpService();
+            _tiktokService = new YtDlpService();
+            _instagramService = new YtDlpService();
+            _twitterService = new YtDlpService();
             _downloadService = new DownloadService();
             _themeService = new ThemeService();
             _downloadHistoryService = new DownloadHistoryService();

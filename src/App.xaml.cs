@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace YouTubeDownloader
+{
+    public partial class App : Application
+    {
+    }
+}

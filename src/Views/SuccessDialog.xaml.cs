@@ -1,0 +1,12 @@
+using System.Windows.Controls;
+
+namespace YouTubeDownloader.Views
+{
+    public partial class SuccessDialog : UserControl
+    {
+        public SuccessDialog()
+        {
+            InitializeComponent();
+        }
+    }
+}
