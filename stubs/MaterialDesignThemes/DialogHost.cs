@@ -17,7 +17,7 @@ namespace MaterialDesignThemes.Wpf
 {
     public class DialogHost : ContentControl
     {
-        private static readonly List<DialogHost> _loadedHosts = new List<DialogHost>();
+        private static readonly HashSet<DialogHost> _loadedHosts = new HashSet<DialogHost>();
 
         public static RoutedCommand CloseDialogCommand { get; } = new RoutedCommand();
 
