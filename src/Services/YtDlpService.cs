@@ -300,9 +300,12 @@ namespace YouTubeDownloader.Services
                 using var process = new Process { StartInfo = startInfo };
                 process.Start();
 
-                // All of stdout is read before stderr is read, and the process is then awaited.
-                string output = await process.StandardOutput.ReadToEndAsync();
-                string error = await process.StandardError.ReadToEndAsync();
+                // stdout and stderr are read together, so a full stderr pipe cannot block yt-dlp,
+                // and the process is then awaited.
+                var outputTask = process.StandardOutput.ReadToEndAsync();
+                var errorTask = process.StandardError.ReadToEndAsync();
+                string output = await outputTask;
+                string error = await errorTask;
 
                 await process.WaitForExitAsync();
 

@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 using Xunit;
 using YouTubeDownloader.Services;
 
@@ -89,6 +90,21 @@ namespace YouTubeDownloader.Tests
             string path = await _service.DownloadVideoAsync("https://www.youtube.com/watch?v=abc", "18", output);
 
             Assert.Equal(output, path);
+            Assert.Equal("media of 18", File.ReadAllText(path));
+        }
+
+        [Fact]
+        public async Task DownloadFinishesWhenYtDlpWritesMuchToStderr()
+        {
+            WriteVideo("abc", Format("18", 360));
+            string json = Path.Combine(_site, "abc.json");
+            var video = JObject.Parse(File.ReadAllText(json));
+            video["warnings"] = new JArray(Enumerable.Repeat(new string('w', 100), 2000));
+            File.WriteAllText(json, video.ToString());
+
+            string path = await _service.DownloadVideoAsync("https://youtu.be/abc", "18", Path.Combine(_site, "Clip abc.mp4"))
+                .WaitAsync(TimeSpan.FromSeconds(30));
+
             Assert.Equal("media of 18", File.ReadAllText(path));
         }
 
