@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.Threading.Tasks;
+using System.Windows;
 using System.Windows.Input;
 
 namespace YouTubeDownloader.Commands
@@ -47,7 +48,9 @@ namespace YouTubeDownloader.Commands
 
         public void RaiseCanExecuteChanged()
         {
-            CommandManager.InvalidateRequerySuggested();
+            // RequerySuggested belongs to the UI thread; the startup update check reports from a
+            // background one.
+            Application.Current?.Dispatcher.BeginInvoke(CommandManager.InvalidateRequerySuggested);
         }
     }
 }

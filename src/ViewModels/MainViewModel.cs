@@ -219,7 +219,11 @@ namespace YouTubeDownloader.ViewModels
         public bool IsUpdateAvailable
         {
             get => _isUpdateAvailable;
-            set => SetProperty(ref _isUpdateAvailable, value);
+            set
+            {
+                SetProperty(ref _isUpdateAvailable, value);
+                ((AsyncRelayCommand)DownloadUpdateCommand).RaiseCanExecuteChanged();
+            }
         }
         
         public string UpdateVersion
