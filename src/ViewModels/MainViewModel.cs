@@ -38,6 +38,7 @@ namespace YouTubeDownloader.ViewModels
         private bool _isDownloading;
         private VideoFormat _selectedFormat;
         private VideoInfo _currentVideoInfo;
+        private string _currentVideoUrl;
         private bool _isDarkTheme;
         private string _downloadDirectory;
         private string _currentPage;
@@ -579,6 +580,8 @@ namespace YouTubeDownloader.ViewModels
             AvailableFormats.Clear();
             SelectedFormat = null;
             ((AsyncRelayCommand)StartDownloadCommand).RaiseCanExecuteChanged();
+            // The download takes the analysed link, even if the URL box is edited afterwards.
+            _currentVideoUrl = Url;
 
             try
             {
@@ -865,7 +868,7 @@ namespace YouTubeDownloader.ViewModels
                 });
                 
                 // Pass the license status to the download service
-                string filePath = await _downloadService.DownloadVideoAsync(Url, SelectedFormat, VideoTitle, progressCallback, IsLicenseActivated);
+                string filePath = await _downloadService.DownloadVideoAsync(_currentVideoUrl, SelectedFormat, VideoTitle, progressCallback, IsLicenseActivated);
                 
                 Debug.WriteLine($"StartDownloadAsync: Download completed. File saved to: {filePath}");
                 
@@ -873,7 +876,7 @@ namespace YouTubeDownloader.ViewModels
                 var historyItem = new DownloadHistoryItem
                 {
                     VideoTitle = VideoTitle,
-                    VideoUrl = Url,
+                    VideoUrl = _currentVideoUrl,
                     Channel = VideoChannel,
                     ThumbnailUrl = ThumbnailUrl,
                     Format = SelectedFormat.DisplayName,
