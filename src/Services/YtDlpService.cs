@@ -124,7 +124,7 @@ namespace YouTubeDownloader.Services
                             uniqueFormats[qualityLabel] = true;
                             
                             // Calculate file size in MB
-                            long fileSize = SafeConvertToLong(format.filesize ?? format.filesize_approx);
+                            long fileSize = SafeConvertToLong(format.filesize?.Value ?? format.filesize_approx?.Value);
                             // filesize is preferred over filesize_approx. Bytes are shown in
                             // binary megabytes: 5242880 bytes shows as "5.00 MB", and zero or
                             // unknown shows as "N/A".
