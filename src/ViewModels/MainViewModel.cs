@@ -1063,9 +1063,9 @@ namespace YouTubeDownloader.ViewModels
                 UpdateStatus = "Update error: " + ex.Message;
                 IsUpdating = false;
                 
-                // The error category is chosen by case-sensitive substring matches on the
-                // exception message.
-                if (ex.Message.Contains("access") || ex.Message.Contains("permission"))
+                // The error category is chosen by substring matches on the exception message;
+                // the access match ignores case ("Access to the path ... is denied").
+                if (ex.Message.Contains("access", StringComparison.OrdinalIgnoreCase) || ex.Message.Contains("permission"))
                 {
                     StatusMessage = "Update failed: Administrator privileges required. Try running as administrator or download manually.";
                 }
