@@ -71,11 +71,11 @@ namespace YouTubeDownloader.Services
                 
                 var videoInfo = new VideoInfo
                 {
-                    Title = (string)(ytDlpInfo.title?.ToString() ?? "Unknown Title"),
-                    Channel = (string)(ytDlpInfo.uploader?.ToString() ?? "Unknown Channel"),
+                    Title = ytDlpInfo.title?.ToString() ?? "Unknown Title",
+                    Channel = ytDlpInfo.uploader?.ToString() ?? "Unknown Channel",
                     Duration = SafeConvertToDouble(ytDlpInfo.duration),
-                    ThumbnailUrl = (string)(ytDlpInfo.thumbnail?.ToString() ?? ""),
-                    Description = (string)(ytDlpInfo.description?.ToString() ?? ""),
+                    ThumbnailUrl = ytDlpInfo.thumbnail?.ToString() ?? "",
+                    Description = ytDlpInfo.description?.ToString() ?? "",
                     VideoId = ExtractVideoId(url),
                     AvailableFormats = new List<VideoFormat>()
                 };
@@ -134,13 +134,13 @@ namespace YouTubeDownloader.Services
                             // parses it back with int.Parse.
                             videoInfo.AvailableFormats.Add(new VideoFormat
                             {
-                                FormatId = (string)(format.format_id?.ToString() ?? ""),
+                                FormatId = format.format_id?.ToString() ?? "",
                                 DisplayName = $"{qualityLabel} ({fileSizeStr})",
-                                Extension = (string)(format.ext?.ToString() ?? "mp4"),
+                                Extension = format.ext?.ToString() ?? "mp4",
                                 Quality = height.ToString(),
                                 FileSize = fileSize,
                                 IsAudioOnly = false,
-                                FormatString = (string)(format.format_id?.ToString() ?? "")
+                                FormatString = format.format_id?.ToString() ?? ""
                             });
                         }
                     }
